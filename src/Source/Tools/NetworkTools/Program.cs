@@ -13,8 +13,8 @@ namespace NetworkTools
         cleanNetwork.LoadNetwork(args[1], args[2], args[3]);
         cleanNetwork.RemoveCycles();
         cleanNetwork.RemoveSideChannels();
-        string outNetwork = Path.GetDirectoryName(args[1]) + Path.DirectorySeparatorChar +
-          Path.GetFileNameWithoutExtension(args[1]) + "New.csv";
+        string outNetwork = Path.Combine(Path.GetDirectoryName(args[1]),
+          Path.GetFileNameWithoutExtension(args[1]) + "New.csv");
         cleanNetwork.WriteNetwork(outNetwork);
       }
       else if (args[0] == "-splitNetwork")
@@ -22,8 +22,8 @@ namespace NetworkTools
         Network network = new Network();
         network.Load(args[1]);
         network.SplitLongReaches(int.Parse(args[2]), args[3], args[4], args[5], args[6], args[7]);
-        string outNetwork = Path.GetDirectoryName(args[1]) + Path.DirectorySeparatorChar +
-          Path.GetFileNameWithoutExtension(args[1]) + "New.csv";
+        string outNetwork = Path.Combine(Path.GetDirectoryName(args[1]),
+          Path.GetFileNameWithoutExtension(args[1]) + "New.csv");
         network.WriteFullNetworkAsCSV(outNetwork);
       }
     }
