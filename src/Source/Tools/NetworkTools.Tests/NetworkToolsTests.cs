@@ -24,6 +24,54 @@ namespace NetworkTools.Tests
       return File.ReadAllLines(Path.Combine(_folder, Path.GetFileNameWithoutExtension(args[1]) + "New.csv"));
     }
 
+    // Writes a COMID,FROM_NODE,TO_NODE,LENGTH table with one reach "from-to" a row.
+    private string WriteNetwork(string reaches)
+    {
+      string path = Path.Combine(_folder, "network.csv");
+      StreamWriter sw = new StreamWriter(path);
+      sw.WriteLine("COMID,FROM_NODE,TO_NODE,LENGTH");
+      string[] pairs = reaches.Split(' ');
+      for (int i = 0; i < pairs.Length; i++)
+      {
+        string[] nodes = pairs[i].Split('-');
+        sw.WriteLine((i + 1) + "," + nodes[0] + "," + nodes[1] + ",1");
+      }
+      sw.Close();
+      return path;
+    }
+
+    private string Clean(string reaches)
+    {
+      string[] lines = Run("-cleanNetwork", WriteNetwork(reaches), "FROM_NODE", "TO_NODE");
+      string written = "";
+      for (int i = 1; i < lines.Length; i++)
+      {
+        string[] row = lines[i].Split(',');
+        written += (i > 1 ? " " : "") + row[1] + "-" + row[2];
+      }
+      return written;
+    }
+
+    [Fact]
+    public void CleanNetworkKeepsOneChannelOfEachBraid()
+    {
+      Assert.Equal("0-1 1-2 2-4 4-5 5-6 6-8 8-9 9-10",
+        Clean("0-1 1-2 2-3 2-4 3-5 4-5 5-6 6-7 6-8 7-9 8-9 9-10"));
+    }
+
+    [Fact]
+    public void CleanNetworkRemovesCycleBehindAJoin()
+    {
+      Assert.Equal("0-1 1-2 1-3 3-4 4-5 5-6", Clean("0-1 1-2 1-3 3-2 3-4 4-5 5-6 6-4"));
+    }
+
+    [Fact]
+    public void CleanNetworkRefusesTwoRoots()
+    {
+      TargetInvocationException e = Assert.Throws<TargetInvocationException>(() => Clean("0-1 1-2 7-8"));
+      Assert.Equal("Graph does not have a single root", e.InnerException.Message);
+    }
+
     [Fact]
     public void CleanNetworkReadsDbf()
     {

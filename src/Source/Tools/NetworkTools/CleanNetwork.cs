@@ -35,7 +35,7 @@ namespace NetworkTools
       while (update.Count > 0)
       {
         int from = update.Dequeue();
-        List<int> outFlow = _network.Get(from);
+        List<int> outFlow = new List<int>(_network.Get(from));
         for (int i = 0; i < outFlow.Count; i++)
         {
           int to = outFlow[i];
@@ -70,7 +70,7 @@ namespace NetworkTools
           Stack<int> p = new Stack<int>();
           p.Push(n);
           foundPaths.Add(p);
-          while (update.Count > 0)
+          while (update.Count > 0 && errorPaths.Count == 0)
           {
             int to = update.Dequeue();
             List<int> inFlow = _network.ReverseNetwork[to];

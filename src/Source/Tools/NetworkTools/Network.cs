@@ -337,6 +337,7 @@ namespace NetworkTools
     {
       List<int> toRemove = _network[from];
       toRemove.Remove(to);
+      _reverseNetwork[to].Remove(from);
       if (toRemove.Count == 0)
       {
         _network.Remove(from);

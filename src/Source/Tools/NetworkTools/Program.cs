@@ -11,8 +11,8 @@ namespace NetworkTools
       {
         CleanNetwork cleanNetwork = new CleanNetwork();
         cleanNetwork.LoadNetwork(args[1], args[2], args[3]);
-        cleanNetwork.RemoveCycles();
         cleanNetwork.RemoveSideChannels();
+        cleanNetwork.RemoveCycles();
         string outNetwork = Path.Combine(Path.GetDirectoryName(args[1]),
           Path.GetFileNameWithoutExtension(args[1]) + "New.csv");
         cleanNetwork.WriteNetwork(outNetwork);
