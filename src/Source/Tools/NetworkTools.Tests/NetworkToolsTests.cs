@@ -72,6 +72,32 @@ namespace NetworkTools.Tests
       Assert.Equal("Graph does not have a single root", e.InnerException.Message);
     }
 
+    private string WriteTree()
+    {
+      string path = Path.Combine(_folder, "tree.csv");
+      File.WriteAllLines(path, new string[] { "COMID,FROM_NODE,TO_NODE,LENGTH", "10,0,1,5.5", "11,1,2,3.0", "12,1,3,4.0", "13,3,4,2.0" });
+      return path;
+    }
+
+    [Fact]
+    public void SplitNetworkSplitsLongReachesIntoChains()
+    {
+      Assert.Equal(new string[] { "COMID,FROM_NODE,TO_NODE,LENGTH,OLD_COMID",
+        "10,0,1,5.5,10", "11,5,2,1,11", "12,7,3,1,12", "13,10,4,1,13",
+        "1000000000,6,5,1,11", "1000000001,1,6,1,11",
+        "1000000002,8,7,1,12", "1000000003,9,8,1,12", "1000000004,1,9,1,12",
+        "1000000005,3,10,1,13" },
+        Run("-splitNetwork", WriteTree(), "1", "LENGTH", "COMID", "FROM_NODE", "TO_NODE", "OLD_COMID"));
+    }
+
+    [Fact]
+    public void SplitNetworkRefusesUnknownColumn()
+    {
+      TargetInvocationException e = Assert.Throws<TargetInvocationException>(
+        () => Run("-splitNetwork", WriteTree(), "1", "LEN", "COMID", "FROM_NODE", "TO_NODE", "OLD_COMID"));
+      Assert.Equal("Column not found", e.InnerException.Message);
+    }
+
     [Fact]
     public void CleanNetworkReadsDbf()
     {

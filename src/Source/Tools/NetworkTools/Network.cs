@@ -151,7 +151,6 @@ namespace NetworkTools
     public void SplitLongReaches(int maxLength, string LengthCol, string ComIdColName, string fromColName, string toColName, string oldComidColName)
     {
       long maxComid = 1000000000;
-      int maxId = _reaches.Count;
 
       // Find my indicies
       int lengthIndex = -1;
@@ -195,6 +194,7 @@ namespace NetworkTools
       {
         throw new Exception("Column not found");
       }
+      int maxId = _reaches.Max(r => Math.Max(int.Parse(r[fromColIndex]), int.Parse(r[toColIndex]))) + 1;
 
       if (oldComidIndex == -1)
       {
@@ -222,7 +222,7 @@ namespace NetworkTools
         if (length > maxLength && from != 0)
         {
           int newSegmentNum = (int)Math.Round((double)length / maxLength) - 1;
-          double newLength = (newSegmentNum == 0) ? length : (double)length / newSegmentNum;
+          double newLength = (newSegmentNum == 0) ? length : (double)length / (newSegmentNum + 1);
 
           _reaches[i][lengthIndex] = newLength.ToString();
           if (newSegmentNum > 0)
