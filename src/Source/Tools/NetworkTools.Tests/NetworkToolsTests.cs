@@ -107,6 +107,7 @@ namespace NetworkTools.Tests
       dbf.AddNFieldDesc("COMID", 10, 0);
       dbf.AddNFieldDesc("FROM_NODE", 10, 0);
       dbf.AddNFieldDesc("TO_NODE", 10, 0);
+      dbf.AddNFieldDesc("LENGTH", 4, 2);
       dbf.WriteHeader();
       int[,] reaches = { { 0, 1 }, { 1, 2 }, { 1, 3 } };
       for (int i = 0; i < reaches.GetLength(0); i++)
@@ -114,12 +115,14 @@ namespace NetworkTools.Tests
         dbf.SetFieldData(0, 100 + i);
         dbf.SetFieldData(1, reaches[i, 0]);
         dbf.SetFieldData(2, reaches[i, 1]);
+        // "12.50" is wider than the field: it is cut to the field's length, and the next records stay in place.
+        dbf.SetFieldData(3, i == 0 ? 12.5 : 1.5);
         dbf.WriteCurrentRecord();
       }
       dbf.WriteHeader();
       dbf.CloseDbfFile();
 
-      Assert.Equal(new string[] { "COMID,FROM_NODE,TO_NODE", "100,0,1", "101,1,2", "102,1,3" },
+      Assert.Equal(new string[] { "COMID,FROM_NODE,TO_NODE,LENGTH", "100,0,1,12.5", "101,1,2,1.50", "102,1,3,1.50" },
         Run("-cleanNetwork", path, "FROM_NODE", "TO_NODE"));
     }
   }

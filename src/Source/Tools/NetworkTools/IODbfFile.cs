@@ -289,9 +289,10 @@ namespace SMURFGui
     {
       _writer.Write(RECORD_ACTIVE_TOKEN);
 
-      foreach (string s in _data)
+      for (int i = 0; i < _data.Count; i++)
       {
-        _writer.Write( System.Text.Encoding.UTF8.GetBytes(s));
+        int length = _desc[i].GetFieldLength();
+        _writer.Write(System.Text.Encoding.UTF8.GetBytes(_data[i].PadRight(length)), 0, length);
       }
       ++_recordCount;
 
