@@ -10,7 +10,7 @@ namespace SMURFGui
   {
     static byte DBF_FILE_TYPE = 0x03;		// dBase III+ file type.
     static byte ESRI_LDID_VALUE = 0x57;		// We might be able to ignore this.
-    static byte ZER0_BYTE = 0x00;		      // Our zero byte.
+    static byte ZERO_BYTE = 0x00;		      // Our zero byte.
     static byte FIELD_DESC_TERMINATOR = 0x0D;		// field desc list terminator
     static byte RECORD_ACTIVE_TOKEN = 0x20;		// record is alive.
     static byte EOF_MARKER = 0x1A;		// EOF marker.
@@ -198,7 +198,7 @@ namespace SMURFGui
       _reader.ReadByte();
       _reader.ReadByte();
       _reader.ReadBytes(2);
-      while (_reader.PeekChar() != 0x0D)
+      while (_reader.PeekChar() != FIELD_DESC_TERMINATOR)
       {
         ReadDescriptor();
       }
@@ -259,12 +259,12 @@ namespace SMURFGui
       //  Write out the header crap, date and all.
       _writer.Write(DBF_FILE_TYPE);
       DateTime time = DateTime.Now;
-      Byte day = Convert.ToByte(time.Year - 1900);
+      Byte year = Convert.ToByte(time.Year - 1900);
       Byte month = Convert.ToByte(time.Month);
-      Byte year = Convert.ToByte(time.Day);
-      _writer.Write(day);
-      _writer.Write(month);
+      Byte day = Convert.ToByte(time.Day);
       _writer.Write(year);
+      _writer.Write(month);
+      _writer.Write(day);
 
       _writer.Write(_recordCount);
       _writer.Write((Int16)_headerLength);
@@ -292,7 +292,7 @@ namespace SMURFGui
       for (int i = 0; i < _data.Count; i++)
       {
         int length = _desc[i].GetFieldLength();
-        _writer.Write(System.Text.Encoding.UTF8.GetBytes(_data[i].PadRight(length)), 0, length);
+        _writer.Write(Encoding.UTF8.GetBytes(_data[i].PadRight(length)), 0, length);
       }
       ++_recordCount;
 
@@ -317,7 +317,7 @@ namespace SMURFGui
     {
       for (uint i = 0; i < count; i++)
       {
-        _writer.Write(ZER0_BYTE);
+        _writer.Write(ZERO_BYTE);
       }
 
       return true;
