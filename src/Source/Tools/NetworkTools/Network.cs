@@ -47,9 +47,7 @@ namespace NetworkTools
             List<String> reach = new List<string>();
             for (int i = 0; i < dbf.GetColumns(); i++)
             {
-              String d = dbf.GetColumn(i);
-
-              reach.Add(d);
+              reach.Add(dbf.GetColumn(i));
             }
             _reaches.Add(reach);
           }
@@ -221,15 +219,15 @@ namespace NetworkTools
         }
         if (length > maxLength && from != 0)
         {
-          int newSegmentNum = (int)Math.Round((double)length / maxLength) - 1;
-          double newLength = (newSegmentNum == 0) ? length : (double)length / (newSegmentNum + 1);
+          int newSegmentNum = (int)Math.Round(length / maxLength) - 1;
+          double newLength = (newSegmentNum == 0) ? length : length / (newSegmentNum + 1);
 
           _reaches[i][lengthIndex] = newLength.ToString();
           if (newSegmentNum > 0)
           {
             _reaches[i][fromColIndex] = maxId.ToString();
 
-            for (int j = 0; j < (newSegmentNum); j++)
+            for (int j = 0; j < newSegmentNum; j++)
             {
               List<string> newReach = new List<string>();
               for (int k = 0; k < _reaches[i].Count; k++)
@@ -291,7 +289,7 @@ namespace NetworkTools
         {
           _network.Add(from, new List<int>());
         }
-        (_network[from]).Add(to);
+        _network[from].Add(to);
         if (_reverseNetwork.ContainsKey(to) == false)
         {
           _reverseNetwork.Add(to, new List<int>());
